@@ -1,0 +1,14 @@
+using AlveNia.Domain.Entities;
+using System.Threading.Tasks;
+
+namespace AlveNia.Application.Interfaces
+{
+    public interface IActivityActionService
+    {
+        /// <summary>
+        /// Returns the action's result as a string, which CompleteResult carries as
+        /// ExecuteActionScriptResult.
+        /// </summary>
+        Task<string> ExecuteActionAsync(WorkflowInstance workflowInstance, ActivityAction activityAction);
+    }
+}
