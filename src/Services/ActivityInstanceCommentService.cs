@@ -1,9 +1,6 @@
 using AutoMapper;
-using CleanArchitecture.Application.Common.Exceptions;
 using CleanArchitecture.Application.Common.Extensions;
-using CleanArchitecture.Application.Common.Interfaces;
 using CleanArchitecture.Application.Common.Models;
-using CleanArchitecture.Application.Common.Security;
 using AlveNia.Application.Common;
 using AlveNia.Application.Dtos.ActivityInstanceComment;
 using AlveNia.Application.Dtos.AttachFile;

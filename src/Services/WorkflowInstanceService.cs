@@ -7,9 +7,7 @@ using Newtonsoft.Json;
 using AlveNia.Application.Common;
 using AlveNia.Application.Common.Interfaces;
 using AlveNia.Application.Dtos.WorkflowInstance;
-using AlveNia.Application.Extensions;
 using AlveNia.Application.Interfaces;
-using AlveNia.Application.QueryParameters;
 using AlveNia.Domain.Common.ExtensionMethods;
 using AlveNia.Domain.Entities;
 using AlveNia.Domain.Enums;
@@ -106,7 +104,7 @@ public async Task<Response<List<WorkflowInstanceProgressResponseDto>>> GetProgre
         item1 => item1.Id,
         item2 => item2.ActivityDefinitionId,
         (item1, item2) => new { item1, gj1 = item2 })
-    .SelectMany(a => a.gj1.DefaultIfEmpty(), (a, gj1) => new { a, gj1 })
+    .SelectMany(a => a.gj1.DefaultIfEmpty(), (a, gj1) => new { a.item1, gj1 })
     .GroupJoin(statuses,
         item3 => item3.gj1?.StatusId ?? 0,
         item3 => item3.Id,

@@ -7,15 +7,10 @@ using Newtonsoft.Json.Linq;
 using AlveNia.Application.Common;
 using AlveNia.Application.Common.Interfaces;
 using AlveNia.Application.Dtos.ActivityInstanceComment;
-using AlveNia.Application.Dtos.ActivityInstances;
-using AlveNia.Application.Dtos.Employees;
-using AlveNia.Application.Dtos.WorkflowDefinitions;
 using AlveNia.Application.Dtos.WorkflowInstance;
 using AlveNia.Application.Dtos.WorkflowRuntime;
 using AlveNia.Application.Interfaces;
-using AlveNia.Application.Interfaces.HttpRequest;
 using AlveNia.Domain.Entities;
-using AlveNia.Domain.Entities.NotOverridenDbSetOf;
 using AlveNia.Domain.Enums;
 using System.Security;
 using System.Text.RegularExpressions;
@@ -261,7 +256,7 @@ public class WorkflowRuntime : BaseService, IWorkflowRuntime
             }
         }
         parentWorkFlowInstance.LoadVariablesFromJson();
-        var jsonData = activityInstance?.Properties?.FirstOrDefault(e => e.Key == "sub_process_properties")?.Value?.ToString();
+        var jsonData = activityInstance?.Properties?.FirstOrDefault(e => e.Key == "sub_process_properties").Value?.ToString();
 
         var jarray = jsonData is null ? null : JArray.Parse(jsonData);
 
