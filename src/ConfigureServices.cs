@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using AlveNia.Application.Interfaces;
 using AlveNia.Application.Services;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using AlveNia.Application.Common.Mappings;
 
 namespace AlveNia.Application;
 
@@ -20,6 +21,9 @@ public static class ConfigureServices
         services.AddScoped<IActivityInstanceCommentService, ActivityInstanceCommentService>();
         services.AddScoped<IActivityActionService, ActivityActionService>();
         services.TryAddScoped<IAssignmentValidator, DefaultAssignmentValidator>();
+        services.AddScoped<IWorkflowActionService, WorkflowActionService>();
+        services.AddScoped<IDocumentService, DocumentService>();
+        services.AddAutoMapper(typeof(MappingProfile));
         return services;
     }
 }
