@@ -75,7 +75,7 @@ public class ActivityActionService : BaseService, IActivityActionService
                 if (workflowInstance.WorkflowInstanceVariableValues.OutputValues.ContainsKey(x.Key))
                 {
                     workflowInstance.WorkflowInstanceVariableValues.OutputValues[x.Key] = x.Value;
-                    await _workflowInstanceService.SetVariableAsync(workflowInstance.Id, x.Key, x.Value, true);
+                    await _workflowInstanceService.SetOutputVariableAsync(workflowInstance.Id, x.Key, x.Value, true);
 
                 }
             }

@@ -64,6 +64,7 @@ public class WorkflowActionService : BaseService, IWorkflowActionService
 
                 }
             }
+            workflowInstance.SaveVariablesToJson();
         }
         catch (Exception ex)
         {

@@ -256,9 +256,7 @@ public async Task<Response<WorkflowInstanceCurrentStatusResponseDto>> GetCurrent
             }
 
             var variableValues = new WorkflowInstanceVariableValues();
-            // Null inputs are stored as they are; readers that call methods on InputValues would
-            // then fail on this instance.
-            variableValues.InputValues = inputs;
+            variableValues.InputValues = inputs ?? new();
 
             // Each declared variable starts at its default value. Two variables with the same name
             // make Add throw.
@@ -370,9 +368,8 @@ public async Task<Response<WorkflowInstanceCurrentStatusResponseDto>> GetCurrent
         }
 
         /// <summary>
-        /// Builds a fresh dictionary from working variables and inputs, so the assignment never
-        /// reaches the instance's own dictionaries and the selector is not used. The key must exist
-        /// in one of those two scopes, otherwise it throws; a key in both makes ToDictionary throw.
+        /// Assigns into the scope the selector chooses, where the key must already exist, otherwise
+        /// it throws; then serializes back to JSON, so the caller's save keeps the value.
         /// </summary>
         private async Task<bool> SetVariableByScopeAsync(WorkflowInstance instance,
             string key, object value, Func<WorkflowInstanceVariableValues, Dictionary<string, object>> selector)
@@ -380,11 +377,12 @@ public async Task<Response<WorkflowInstanceCurrentStatusResponseDto>> GetCurrent
             if (instance is null)
                 throw new Exception("WorkflowInstance is null");
 
-            var scope = instance.WorkflowInstanceVariableValues.VariableValues.Concat(instance.WorkflowInstanceVariableValues.InputValues).ToDictionary();
+            var scope = selector(instance.WorkflowInstanceVariableValues);
             if(scope.Keys.Contains(key))
                 scope[key] = value;
             else
                 throw new Exception($"Key {key} WorkflowInstance does not exist.");
+            instance.SaveVariablesToJson();
             return true;
 
         }

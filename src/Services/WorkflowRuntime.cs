@@ -605,7 +605,7 @@ public class WorkflowRuntime : BaseService, IWorkflowRuntime
         // Evaluate CELs and gather all valid transitions
         var validTransitions = string.IsNullOrWhiteSpace(actionName)
            ? transitions.Where(t => string.IsNullOrWhiteSpace(t.ActionName)).ToList()
-           : transitions.Where(t => t.ActionName.Equals(actionName, StringComparison.OrdinalIgnoreCase)).ToList();
+           : transitions.Where(t => string.Equals(t.ActionName, actionName, StringComparison.OrdinalIgnoreCase)).ToList();
 
         if (!validTransitions.Any())
             throw new Exception("No valid transition found for action: " + actionName);
@@ -993,13 +993,13 @@ public class WorkflowRuntime : BaseService, IWorkflowRuntime
         return null;
     }
 
-    public Task<WorkflowInstanceDataByPkfResultDto> getWorkflowInstanceDataByPkf(string pkfPropertyName, int workflowDefinitionId, int pkf)
+    public async Task<WorkflowInstanceDataByPkfResultDto> getWorkflowInstanceDataByPkf(string pkfPropertyName, int workflowDefinitionId, int pkf)
     {
         // The property name is concatenated into the JSON path of the SQL text, so it must look
         // like an identifier (a letter or underscore, then letters, digits or underscores);
         // anything else returns a null result without running a query.
         if (string.IsNullOrEmpty(pkfPropertyName) || !Regex.IsMatch(pkfPropertyName, "^[A-Za-z_][A-Za-z0-9_]*$"))
-            return Task.FromResult<WorkflowInstanceDataByPkfResultDto>(null);
+            return null;
 
         // The input values are searched first, and the newest matching activity instance wins
         // because of the descending order on the activity instance Id; pkf is an int, so its text
@@ -1008,7 +1008,7 @@ public class WorkflowRuntime : BaseService, IWorkflowRuntime
  join rvnActivityInstance ai on ai.WorkflowInstanceId=i.id 
  join rvnviwListAcitvityNames van on van.WorkflowDefinitionId=i.WorkflowDefinitionId and van.ActivityId=ai.ActivityDefinitionId 
  where JSON_VALUE(i.VariablesJson, '$.InputValues." + pkfPropertyName + "')= " + pkf.ToString() + " order by ai.Id desc";
-        var result = queryRunnerService.RunQueryFirst(q);
+        var result = await queryRunnerService.RunQueryFirst(q);
         // No match among the inputs falls back to the same query over the workflow's own variable
         // values.
         if (result == null)
@@ -1017,7 +1017,7 @@ public class WorkflowRuntime : BaseService, IWorkflowRuntime
  join rvnActivityInstance ai on ai.WorkflowInstanceId=i.id 
  join rvnviwListAcitvityNames van on van.WorkflowDefinitionId=i.WorkflowDefinitionId and van.ActivityId=ai.ActivityDefinitionId 
  where JSON_VALUE(i.VariablesJson, '$.VariableValues." + pkfPropertyName + "')= " + pkf.ToString() + " order by ai.Id desc";
-            result = queryRunnerService.RunQueryFirst(q);
+            result = await queryRunnerService.RunQueryFirst(q);
         }
 
 

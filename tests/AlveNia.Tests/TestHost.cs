@@ -19,7 +19,7 @@ public sealed class TestHost : IDisposable
 {
     /// <summary>
     /// Request (start, assigned to the Requester input) --send--> Review (role "manager")
-    /// --approve, when Amount > 100--> Done (end); Review --reject--> Request.
+    /// --approve (with a form), when Amount > 100--> Done (end); Review --reject--> Request.
     /// </summary>
     public const string ApprovalBody = """
         {
@@ -32,7 +32,8 @@ public sealed class TestHost : IDisposable
               "FormUrl": "/request", "IsNewPage": true, "FormType": 2 },
             { "Id": "a0000000-0000-0000-0000-000000000002", "Name": "Review", "Code": "REV", "Type": "Human",
               "SequenceNumber": 2, "BusinessState": "InReview", "AssignedToRoleId": "manager",
-              "Actions": [ { "ActionName": "approve", "CodeScript": "Vars[\"Decision\"] = \"approved\"; \"ok\"" } ] },
+              "Actions": [ { "ActionName": "approve", "CodeScript": "Vars[\"Decision\"] = \"approved\"; \"ok\"" } ],
+              "ActionForms": [ { "ActionName": "approve", "FormUrl": "/approve", "IsNewPage": true } ] },
             { "Id": "a0000000-0000-0000-0000-000000000003", "Name": "Done", "Code": "END", "Type": "End",
               "SequenceNumber": 3, "BusinessState": "Closed" }
           ],
@@ -103,12 +104,12 @@ public sealed class TestHost : IDisposable
             (await s.GetByWorkflowAsync(workflowInstanceId)).OrderBy(x => x.Id).Last());
 
     /// <summary>
-    /// Claims the newest activity and executes it with the action, each in its own scope.
+    /// Claims the newest (or the given) activity and executes it with the action, each in its own scope.
     /// </summary>
     public async Task<int> ClaimAndExecuteAsync(int workflowInstanceId, string userId, string? action,
-        string roleId = "", Dictionary<string, object>? variables = null)
+        string roleId = "", Dictionary<string, object>? variables = null, int? activityId = null)
     {
-        var activity = await CurrentAsync(workflowInstanceId);
+        var activity = activityId is null ? await CurrentAsync(workflowInstanceId) : new ActivityInstance { Id = activityId.Value };
         var claimed = await Run<IWorkflowRuntime, Response<bool>>(r =>
             r.StartActivityAsync(new StartActivityRequestDto { ActivityInstanceId = activity.Id, UserId = userId, RoleId = roleId, OrgId = "" }));
         Assert.True(claimed.Succeeded, string.Join(", ", claimed.ErrorList));

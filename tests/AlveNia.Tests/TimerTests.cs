@@ -1,5 +1,7 @@
 using AlveNia.Application.Dtos.TimerTransition;
 using AlveNia.Application.Interfaces;
+using AlveNia.Domain.Entities;
+using AlveNia.Domain.Enums;
 using CleanArchitecture.Application.Common.Models;
 
 namespace AlveNia.Tests;
@@ -54,5 +56,30 @@ public class TimerTests : IDisposable
         var expired = Assert.Single(await TimersAsync(true));
         Assert.Equal((hold, Guid.Parse("d0000000-0000-0000-0000-000000000002")), (expired.ActivityInstanceId, expired.TransitionId));
         Assert.True((await _host.CurrentAsync(later)).Id != expired.ActivityInstanceId);
+    }
+
+    [Fact]
+    public async Task SkippingAnExpiredTimerExpiresTheActivityAndMovesOn()
+    {
+        var id = await StartAndMoveToHoldAsync(0);
+        var timer = Assert.Single(await TimersAsync(true));
+
+        Assert.True((await _host.Run<IWorkflowRuntime, Response<bool>>(r => r.SkipExpiredActivityAsync(timer.Id))).Succeeded);
+
+        var activities = await _host.Run<IActivityInstanceService, List<ActivityInstance>>(s => s.GetByWorkflowAsync(id));
+        Assert.Equal((int)ActivityStatus.Expired, activities.Single(a => a.Id == timer.ActivityInstanceId).StatusId);
+        Assert.Equal((int)ActivityStatus.Pending, activities.Last().StatusId);
+        Assert.Empty(await TimersAsync(false));
+    }
+
+    [Fact]
+    public async Task AnActivityWithATimerIsStillExecutedWithAnAction()
+    {
+        var id = await StartAndMoveToHoldAsync(3600);
+
+        await _host.ClaimAndExecuteAsync(id, "u1", "done");
+
+        Assert.Equal(Guid.Parse("c0000000-0000-0000-0000-000000000003"), (await _host.CurrentAsync(id)).ActivityDefinitionId);
+        Assert.Empty(await TimersAsync(false));
     }
 }
