@@ -91,6 +91,8 @@ public class ActivityRuntimeTests : IDisposable
         var byInput = await FindAsync("Amount", 150);
         Assert.Equal((id, review.Id, review.ActivityDefinitionId), (byInput.WorkflowInstanceId, byInput.ActivityInstanceId, byInput.ActivityDefinitionId));
         Assert.Equal(review.Id, (await FindAsync("pkfOrder", 42)).ActivityInstanceId);
+        var textInput = await _host.StartAsync(definition, new() { ["Requester"] = "42", ["Amount"] = 150 });
+        Assert.Equal((await _host.CurrentAsync(textInput)).Id, (await FindAsync("Requester", 42)).ActivityInstanceId);
         Assert.Null(await FindAsync("pkfOrder", 43));
         Assert.Null(await FindAsync("x'; drop", 42));
     }
