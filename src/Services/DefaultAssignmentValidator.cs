@@ -15,7 +15,8 @@ namespace AlveNia.Application.Services
     {
         public async Task<bool> IsUserInOrgOrRoleAsync(string userId, string roleId, string orgId)
         {
-            return true;
+            // No directory of roles or organisations is known here, so no membership is granted.
+            return false;
         }
 
         public async Task<bool> CheckAccessToExecuteActivityAsync(string userId, ActivityInstance activityInstance)

@@ -45,6 +45,7 @@ public class AssignmentValidatorTests
 
         Assert.True(await _validator.CheckAccessToAssignActivityAsync("u7", definition, instance));
         Assert.False(await _validator.CheckAccessToAssignActivityAsync("u8", definition, instance));
+        Assert.False(await _validator.CheckAccessToAssignActivityAsync("u8", new ActivityDefinition { AssignedToRoleId = "r1" }, instance));
     }
 }
 
