@@ -44,7 +44,7 @@ public class ActivityActionService : BaseService, IActivityActionService
                 .Concat(workflowInstance.WorkflowInstanceVariableValues.VariableValues)
                 .Concat(workflowInstance.WorkflowInstanceVariableValues.OutputValues).ToDictionary(x => x.Key, x => x.Value);
 
-            var scope = _serviceProvider.CreateScope();
+            using var scope = _serviceProvider.CreateScope();
             context.Services = scope.ServiceProvider;
 
   

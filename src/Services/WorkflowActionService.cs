@@ -36,7 +36,7 @@ public class WorkflowActionService : BaseService, IWorkflowActionService
                     .ToDictionary()
             };
 
-            var scope = _serviceProvider.CreateScope();
+            using var scope = _serviceProvider.CreateScope();
             context.Services = scope.ServiceProvider;
 
             var dllPaths = activityAction.ScriptDllFileNames

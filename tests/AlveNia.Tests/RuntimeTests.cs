@@ -12,14 +12,16 @@ namespace AlveNia.Tests;
 public class RuntimeTests : IDisposable
 {
     /// <summary>
-    /// BeforeRun stamps a variable. Start --send--> Short when Route is "short", else to A and B
-    /// (a fork); A and B --done--> Join (AND) --finish--> End; Short --finish--> End.
+    /// BeforeRun stamps a variable and keeps its services. Start --send--> Short when Route is
+    /// "short", else to A and B (a fork); A and B --done--> Join (AND) --finish--> End;
+    /// Short --finish--> End.
     /// </summary>
     private const string FlowBody = """
         {
           "Inputs": [ { "Name": "Requester" }, { "Name": "Amount" } ],
           "Variables": [ { "Name": "Route", "DefaultValue": "long" }, { "Name": "Stamp", "DefaultValue": "" }, { "Name": "Decision", "DefaultValue": "" } ],
-          "BeforeRun": [ { "CodeScript": "Vars[\"Stamp\"] = \"started\";" } ],
+          "BeforeRun": [ { "CodeScript": "Vars[\"Stamp\"] = \"started\"; AlveNia.Tests.RuntimeTests.ScriptServices = Services;",
+                           "ScriptDllFileNames": [ "AlveNia.Tests.dll" ] } ],
           "Activities": [
             { "Id": "e0000000-0000-0000-0000-000000000001", "Name": "Start", "Type": "Human", "SequenceNumber": 1, "IsStartActivity": true,
               "AssignedToUserId": { "Expression": "Vars[\"Requester\"].ToString()" },
@@ -52,6 +54,7 @@ public class RuntimeTests : IDisposable
     private static readonly Guid JoinId = Guid.Parse("e0000000-0000-0000-0000-000000000005");
     private readonly TestHost _host = new();
     private readonly Task<int> _definition;
+    public static IServiceProvider? ScriptServices;
 
     public RuntimeTests() => _definition = _host.PublishAsync(FlowBody);
 
@@ -72,6 +75,7 @@ public class RuntimeTests : IDisposable
         var start = Assert.Single(await ActivitiesAsync(id));
         Assert.Equal(("u1", (int)ActivityStatus.Pending), (start.AssignedToUserId, start.StatusId));
         Assert.Equal("started", await _host.Run<IWorkflowInstanceService, object?>(s => s.GetVariableAsync(id, "Stamp")));
+        Assert.Throws<ObjectDisposedException>(() => ScriptServices!.GetService(typeof(IWorkflowRuntime)));
         var (code, log) = await _host.Run<ApplicationDbContext, (string?, string?)>(async db =>
             ((await db.Set<WorkflowInstance>().SingleAsync()).Code, (await db.Set<ExecutionLog>().SingleAsync()).Message));
         Assert.Matches("^WF-[0-9]{3}$", code);
