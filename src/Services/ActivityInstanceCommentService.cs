@@ -150,7 +150,7 @@ public class ActivityInstanceCommentService : BaseService, IActivityInstanceComm
         }
         else
         {
-            activityInstanceId =  entity.OrderBy(x => x.Id).First().Id;
+            activityInstanceId =  entity.OrderBy(x => x.Id).FirstOrDefault()?.Id ?? 0;
 
         }
         var comments = await _unitOfWork.ActivityInstanceComments.GetByActivityInstanceId(activityInstanceId , userId , withPrivateAccess);

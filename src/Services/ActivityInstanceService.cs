@@ -58,7 +58,7 @@ namespace AlveNia.Application.Services
             var instance = await GetByIdAsync(activityInstanceId);
             if (instance is null) return new Response<bool>(false, new List<string> { "ActivityInstance not found" });
 
-            var (canExecute, reason) = CanExecute(instance);
+            var (canExecute, reason) = CanBeStarted(instance);
 
             if (!canExecute)
             {

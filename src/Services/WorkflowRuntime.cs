@@ -832,7 +832,7 @@ public class WorkflowRuntime : BaseService, IWorkflowRuntime
                 var parentActivityInstance = await _unitOfWork.ActivityInstances.GetByIdAsync(workflowInstance.ParentActivityInstanceId.Value);
                 parentActivityInstance.StatusId = (int)ActivityStatus.Completed;
                 parentActivityInstance.CompletedAt = DateTime.Now;
-                parentActivityInstance.CompletedAtFa = DateTime.Now.ToPersianDate();
+                parentActivityInstance.CompletedAtFa = DateTime.Now.ToPersianDateTime();
 
                 var parentWorkFlowInstance = await _unitOfWork.WorkflowInstances.GetByIdAsync(workflowInstance.ParentWorkflowInstanceId.Value);
                 var parentWorkFlowDefinition = await _unitOfWork.WorkflowDefinitions.GetByIdAsync(parentWorkFlowInstance.WorkflowDefinitionId);
@@ -932,15 +932,15 @@ public class WorkflowRuntime : BaseService, IWorkflowRuntime
         // An empty chain means the activity was not forked, so there is nothing to wait for.
         if (string.IsNullOrEmpty(forkGroupId))
             return true;
-        // Only instances whose ForkGroupId equals the chain exactly are loaded, so the superset
-        // filter that follows can only keep rows from this same set.
-        var allforkedInstances = await _unitOfWork.ActivityInstances.FindAsync(e => e.ForkGroupId == forkGroupId);
+        // Instances whose ForkGroupId contains the chain as text are loaded; the superset filter
+        // then keeps those whose chain holds every id of it, nested forks' branches included.
+        var allforkedInstances = await _unitOfWork.ActivityInstances.FindAsync(e => e.ForkGroupId.Contains(forkGroupId));
 
         var allforkedInstancesWhichContainsForkedGroup = allforkedInstances.Where(e => containsAll(e.ForkGroupId, forkGroupId)).ToList();
 
         var countAll = allforkedInstancesWhichContainsForkedGroup.Where(e => e.StatusId == (int)ActivityStatus.Completed).ToList();
 
-        return allforkedInstances.Count == countAll.Count;
+        return allforkedInstancesWhichContainsForkedGroup.Count == countAll.Count;
 
     }
 
